@@ -96,9 +96,10 @@ public class EquipmentSheetPlugin : BaseUnityPlugin
     {
         Player? owner = SnapshotOwner(original);
         if (owner == null) return;
+        Inventory sheet = GetSheet(owner);
         foreach ((ItemDrop.ItemData item, Vector2i slot) in DeathSnapshots[owner])
         {
-            GetSheet(owner).RemoveItem(item);
+            sheet.RemoveItem(item);
             item.m_customData[SheetSlotKey] = SlotNames[slot.y * SheetSize + slot.x];
             grave.AddItem(item, slot.x, original.GetHeight() + slot.y);
         }
