@@ -38,7 +38,7 @@ namespace EquipmentSheet
             if (panelTransform is RectTransform panelRect)
                 panelRect.sizeDelta = new Vector2(224f, 264f);
 
-            // 1. Use the player's native frame plus the native sunken inset behind it.
+            // Use the player's native frame plus the native sunken inset behind it.
             Image panelImage = panelTransform.GetComponent<Image>();
             Transform nativeFrame = gui.m_player.Find("Bkg");
             if (panelImage != null && nativeFrame != null)
@@ -123,7 +123,7 @@ namespace EquipmentSheet
                 Debug.Log("[EquipmentSheet] Native slots: " + (nativeSlot.sprite != null ? nativeSlot.sprite.name : "none"));
             }
 
-            // 2. Native title/labels.
+            // Native title/labels.
             TMP_FontAsset titleFont = FindFont(gui, "Valheim-Norsebold");
             TMP_FontAsset labelFont = FindFont(gui, "Valheim-AveriaSansLibre");
 
