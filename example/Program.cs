@@ -22,7 +22,7 @@ foreach (string arg in args)
     ItemDrop.ItemData item = new ItemDrop.ItemData { m_shared = { m_name = parts[^1] } };
     player.GetInventory().AddItem(item);
     int slot = Array.IndexOf(EquipmentSheetPlugin.SlotNames, parts[0]);
-    if (parts.Length == 2 && !sheet.MoveItemToThis(player.GetInventory(), item, 1, slot % 3, slot / 3))
+    if (parts.Length == 2 && !sheet.MoveItemToThis(player.GetInventory(), item, 1, slot % EquipmentSheetPlugin.SheetSize, slot / EquipmentSheetPlugin.SheetSize))
         Console.WriteLine("No free sheet slot " + parts[0] + " for " + parts[1]);
 }
 

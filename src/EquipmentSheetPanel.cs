@@ -27,7 +27,7 @@ internal static class InventoryGuiAwakeEquipmentSheetPanelPatch
             GameObject frame = CreateChild("EquipmentSheet_" + slotName + "_Frame", gridRoot.transform, typeof(Image));
             RectTransform rect = (RectTransform)frame.transform;
             rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
-            rect.anchoredPosition = new Vector2(slot % 3 * CellStep, -(slot / 3) * CellStep);
+            rect.anchoredPosition = new Vector2(slot % EquipmentSheetPlugin.SheetSize * CellStep, -(slot / EquipmentSheetPlugin.SheetSize) * CellStep);
             rect.sizeDelta = new Vector2(CellSize, CellSize);
             CreateChild("EquipmentSheet_" + slotName + "_Label", frame.transform, typeof(Text)).GetComponent<Text>().text = slotName;
         }

@@ -26,7 +26,7 @@ public class EquipmentSheetPlugin : BaseUnityPlugin
     /// <summary>The slots of the 3 × 3 sheet, row by row.</summary>
     public static readonly string[] SlotNames = { "Helmet", "Chest", "Legs", "Shoulder", "Utility", "Trinket", "Weapon", "Shield", "Ammo" };
 
-    private const int SheetSize = 3;
+    public const int SheetSize = 3;
 
     private static readonly Dictionary<Player, Inventory> Sheets = new();
     private static readonly Dictionary<Player, List<(ItemDrop.ItemData Item, Vector2i Slot)>> DeathSnapshots = new();

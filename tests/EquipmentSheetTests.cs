@@ -22,7 +22,7 @@ public class EquipmentSheetTests
         ItemDrop.ItemData item = new ItemDrop.ItemData { m_shared = { m_name = name } };
         player.GetInventory().AddItem(item);
         int index = Array.IndexOf(EquipmentSheetPlugin.SlotNames, slot);
-        if (slot != null) Assert.True(Sheet(player).MoveItemToThis(player.GetInventory(), item, 1, index % 3, index / 3));
+        if (slot != null) Assert.True(Sheet(player).MoveItemToThis(player.GetInventory(), item, 1, index % EquipmentSheetPlugin.SheetSize, index / EquipmentSheetPlugin.SheetSize));
         return item;
     }
 
